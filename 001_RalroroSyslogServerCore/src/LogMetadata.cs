@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Ralroro.SyslogServer.Core
+{
+    #region LogMetadataSource
+
+    /// <summary>
+    /// Per-source record of live log files and archives, each keyed by its path in a sorted list.
+    /// </summary>
+    public class LogMetadataSource : IJsonObjectConvertible
+    {
+        public LogMetadataSource()
+        {
+            this.Logs = new SortedList<string, LogMetadataEntry>();
+            this.Archive = new SortedList<string, LogMetadataEntry>();
+        }
+
+        public LogMetadataSource(JsonObject json) : this()
+        {
+            this.RestoreJson(json);
+        }
+
+        public string SourceID { get; set; }
+        public SortedList<string, LogMetadataEntry> Logs { get; private set; }
+        public SortedList<string, LogMetadataEntry> Archive { get; private set; }
+
+        /// <summary>
+        /// Entries under "logs" and "archives" are keyed by their "log" value, so a repeated path
+        /// keeps the last entry.
+        /// </summary>
+        public void RestoreJson(JsonObject json)
+        {
+            this.SourceID = (string)json["sourceID"];
+
+            this.Logs.Clear();
+            foreach (JsonObject item in json["logs"])
+                this.Logs[(string)item["log"]] = new LogMetadataEntry(item);
+
+            this.Archive.Clear();
+            foreach (JsonObject item in json["archives"])
+                this.Archive[(string)item["log"]] = new LogMetadataEntry(item);
+
+            // Archives with no recorded size are measured from disk; a failure is logged and
+            // leaves that size at 0 rather than stopping the restore.
+            foreach (LogMetadataEntry entry in this.Archive.Values)
+            {
+                try
+                {
+                    if (entry.ArchiveSize == 0)
+                        entry.ArchiveSize = new FileInfo(entry.Log).Length;
+                }
+                catch (Exception e)
+                {
+                    Log.Error("Error while getting size of archive {0}: {1}", entry.Log, e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Holds the Logs lock for the whole build so the totals and the per-date lists come from
+        /// the same state.
+        /// </summary>
+        public JsonObject ToJsonObject()
+        {
+            lock (this.Logs)
+            {
+                JsonObject json = JsonObject.NewObject();
+
+                long totalLogSize = this.Logs.Values.Select(l => l.Size).Sum();
+                SortedList<DateTime, long> logSizeByDate = new SortedList<DateTime, long>();
+                long totalArchiveSize = this.Archive.Values.Select(l => l.ArchiveSize).Sum();
+                SortedList<DateTime, long> archiveSizeByDate = new SortedList<DateTime, long>();
+
+                foreach (string log in this.Logs.Keys)
+                {
+                    foreach (DateTime date in this.Logs[log].Dates.Keys)
+                    {
+                        // Per-date sizes are summed across all files; keys are cut to midnight so
+                        // different times on one day share a bucket.
+                        if (!logSizeByDate.ContainsKey(date.Date))
+                            logSizeByDate[date.Date] = 0;
+
+                        logSizeByDate[date.Date] += this.Logs[log].Dates[date].Size;
+                    }
+                }
+
+                foreach (string log in this.Archive.Keys)
+                {
+                    foreach (DateTime date in this.Archive[log].Dates.Keys)
+                    {
+                        if (!archiveSizeByDate.ContainsKey(date.Date))
+                            archiveSizeByDate[date.Date] = 0;
+
+                        archiveSizeByDate[date.Date] += this.Archive[log].Dates[date].Size;
+                    }
+                }
+
+                // The average is the whole size over the number of distinct days, using integer
+                // division, e.g. 1000 bytes over 3 days gives 333; with no days it is 0.
+                long averageDailyLogSize = logSizeByDate.Count > 0 ? totalLogSize / logSizeByDate.Count : 0;
+                long averageDailyArchiveSize = archiveSizeByDate.Count > 0 ? totalArchiveSize / archiveSizeByDate.Count : 0;
+
+                json.Append("sourceID", (JsonObject)this.SourceID);
+                json.Append("totalLogSize", (JsonObject)totalLogSize);
+                json.Append("averageDailyLogSize", (JsonObject)averageDailyLogSize);
+                json.Append("totalArchiveSize", (JsonObject)totalArchiveSize);
+                json.Append("averageDailyArchiveSize", (JsonObject)averageDailyArchiveSize);
+
+                json.Append("logs", JsonObject.NewArray());
+                foreach (string log in this.Logs.Keys)
+                    json["logs"].Push(this.Logs[log].ToJsonObject());
+
+                json.Append("archives", JsonObject.NewArray());
+                foreach (string log in this.Archive.Keys)
+                    json["archives"].Push(this.Archive[log].ToJsonObject());
+
+                json.Append("dates", JsonObject.NewArray());
+                foreach (DateTime date in logSizeByDate.Keys)
+                    json["dates"].Push(JsonObject.NewObject()
+                        .Append("date", (JsonObject)date)
+                        .Append("size", (JsonObject)logSizeByDate[date]));
+
+                json.Append("archiveDates", JsonObject.NewArray());
+                foreach (DateTime date in archiveSizeByDate.Keys)
+                    json["archiveDates"].Push(JsonObject.NewObject()
+                        .Append("date", (JsonObject)date)
+                        .Append("size", (JsonObject)archiveSizeByDate[date]));
+
+                return json;
+            }
+        }
+
+        /// <summary>
+        /// The entry for the path is created when first seen; Log is set each time so a new entry
+        /// carries its path.
+        /// </summary>
+        public void Increment(DateTime date, string log, int messages, long totalSize)
+        {
+            LogMetadataEntry entry = Support.Force(this.Logs, log);
+            entry.Log = log;
+            entry.Increment(date, messages, totalSize);
+        }
+    }
+
+    #endregion
+    #region LogMetadataEntry
+
+    public class LogMetadataEntry : IJsonObjectConvertible
+    {
+        public LogMetadataEntry()
+        {
+            this.Dates = new SortedList<DateTime, LogMetadataEntryDateInfo>();
+        }
+
+        public LogMetadataEntry(JsonObject json) : this()
+        {
+            this.RestoreJson(json);
+        }
+
+        public string Log { get; set; }
+        public long MessageCount { get; set; }
+        public long Size { get; set; }
+        public long ArchiveSize { get; set; }
+        public SortedList<DateTime, LogMetadataEntryDateInfo> Dates { get; private set; }
+
+        public void RestoreJson(JsonObject json)
+        {
+            this.Log = (string)json["log"];
+            this.MessageCount = (long)json["messageCount"];
+            this.Size = (long)json["size"];
+            this.ArchiveSize = (long)json.GetDefault("archiveSize", (JsonObject)0);
+            // An archive size equal to the live size is taken as stale and reset to 0, so
+            // RestoreJson on the source measures it again from disk.
+            if (this.ArchiveSize != 0 && this.ArchiveSize == this.Size)
+                this.ArchiveSize = 0;
+
+            this.Dates.Clear();
+            foreach (JsonObject item in json["dates"])
+                this.Dates[((DateTime)item["date"]).Date] = new LogMetadataEntryDateInfo(item);
+        }
+
+        /// <summary>
+        /// ArchiveSize is written only when positive, which matches the 0 default when it is read
+        /// back.
+        /// </summary>
+        public JsonObject ToJsonObject()
+        {
+            return JsonObject.NewObject()
+                .Append("log", (JsonObject)this.Log)
+                .Append("messageCount", (JsonObject)this.MessageCount)
+                .Append("size", (JsonObject)this.Size)
+                .AppendIf(this.ArchiveSize > 0, "archiveSize", (JsonObject)this.ArchiveSize)
+                .Append("dates", (JsonObject)this.Dates.Values.ToArray());
+        }
+
+        /// <summary>
+        /// totalSize is the file's whole current size, not a delta, so Size is replaced while
+        /// MessageCount is added to.
+        /// </summary>
+        public void Increment(DateTime date, long messages, long totalSize)
+        {
+            this.MessageCount += messages;
+            this.Size = totalSize;
+
+            LogMetadataEntryDateInfo info = Support.Force(this.Dates, date.Date);
+            info.Date = date.Date;
+            info.MessageCount = info.MessageCount + messages;
+            // Today's size is what is left of the total after other days' sizes, e.g. total 500
+            // with earlier days 300 gives 200 for today.
+            info.Size = totalSize - this.Dates.Values
+                .Where(di => di.Date.Date != date.Date)
+                .Select(di => di.Size)
+                .Sum();
+        }
+    }
+
+    #endregion
+    #region LogMetadataEntryDateInfo
+
+    public class LogMetadataEntryDateInfo : IJsonObjectConvertible
+    {
+        public LogMetadataEntryDateInfo()
+        {
+        }
+
+        public LogMetadataEntryDateInfo(JsonObject json) : this()
+        {
+            this.RestoreJson(json);
+        }
+
+        public DateTime Date { get; set; }
+        public long MessageCount { get; set; }
+        public long Size { get; set; }
+        public long ArchiveSize { get; set; }
+
+        /// <summary>
+        /// Every key is required here; a stored item without "archiveSize" fails to load.
+        /// </summary>
+        void RestoreJson(JsonObject json)
+        {
+            this.Date = (DateTime)json["date"];
+            this.MessageCount = (long)json["messages"];
+            this.Size = (long)json["size"];
+            this.ArchiveSize = (long)json["archiveSize"];
+        }
+
+        public JsonObject ToJsonObject()
+        {
+            return JsonObject.NewObject()
+                .Append("date", (JsonObject)this.Date)
+                .Append("messages", (JsonObject)this.MessageCount)
+                .Append("size", (JsonObject)this.Size)
+                .Append("archiveSize", (JsonObject)this.ArchiveSize);
+        }
+    }
+
+    #endregion
+}

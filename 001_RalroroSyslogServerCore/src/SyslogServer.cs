@@ -1,0 +1,569 @@
+using ICSharpCode.SharpZipLib.Zip;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+
+namespace Ralroro.SyslogServer.Core
+{
+    public class SyslogServer
+    {
+        private Thread UDPThread;
+        private Thread TCPThread;
+        private Core.Transport transportClientType;
+
+        private UdpClient UDPclient;
+        private TcpClient TCPclient;
+        private TcpListener Listener;
+
+        public SyslogServer() : this(514, Core.Transport.Both) { }
+        public SyslogServer(int port, Core.Transport transportType = Core.Transport.Both) : this(new IPAddress[] { IPAddress.Any }, port, transportType)
+        {
+        }
+
+        private class SyslogServerMessageSourceState
+        {
+            public SyslogServerMessageSourceState(IPEndPoint endPoint)
+            {
+                Entries = new List<SyslogMessageEntry>();
+                CacheManager.Register("SyslogSource-" + endPoint.ToString(), Entries, false);
+            }
+            public IPEndPoint EndPoint { get; private set; }
+            public DateTime LastMessageTimestamp { get; set; }
+            public List<SyslogMessageEntry> Entries { get; private set; }
+
+            public void PurgeOldEntries(DateTime threshold)
+            {
+                var pos = -1;
+                for (var i = 0; i < Entries.Count; i++)
+                {
+                    if (Entries[i].Timestamp >= threshold)
+                    {
+                        pos = i;
+                        break;
+                    }
+                }
+                if (pos == -1) pos = Entries.Count;
+                if (pos > 0)
+                {
+                    Entries.RemoveRange(0, pos);
+                }
+            }
+        }
+        public class SyslogMessageEntry
+        {
+            public SyslogMessageEntry(string raw)
+            {
+                Raw = raw;
+                Timestamp = DateTime.Now;
+            }
+            public string Raw { get; private set; }
+            public DateTime Timestamp { get; private set; }
+        }
+
+        Dictionary<IPAddress, SyslogServerMessageSourceState> sources = new Dictionary<IPAddress, SyslogServerMessageSourceState>();
+        public SyslogServer(IPAddress[] ipFilter, int port, Core.Transport transportType = Core.Transport.Both)
+        {
+            transportClientType = transportType;
+            IPFilter = ipFilter;
+            Port = port;
+            Error = null;
+            LastMessageTimestamp = DateTime.MinValue;
+        }
+
+        public Exception Error { get; private set; }
+        public DateTime LastMessageTimestamp { get; private set; }
+
+        public override string ToString()
+        {
+            return string.Format("Port {0} Filter {1}", Port, Support.Format(IPFilter, (ip) => ip.ToString(), ", "));
+        }
+
+        public bool IsRunningUDP
+        {
+            get => UDPThread != null;
+        }
+        public bool IsRunningTCP
+        {
+            get => TCPThread != null;
+        }
+        public bool IsRunning
+        {
+            get => (UDPThread != null || TCPThread!=null);
+        }
+
+        public void Start()
+        {
+            Stop();
+            Log.Verbose("Syslog Listener '{0}': Starting listener thread", this);
+            if (UDPThread != null)
+            {
+                throw new InvalidOperationException("Syslog UDP server already running");
+            } 
+            if (TCPThread != null)
+            {
+                throw new InvalidOperationException("Syslog TCP server already running");
+            }
+            Error = null;
+            Run();
+        }
+        public void Stop()
+        {
+            try
+            {
+                if (TCPclient != null)
+                {
+                    TCPclient.Close();
+                    TCPclient = null;
+                }
+            }
+            catch { }
+
+            try
+            {
+                if (Listener != null)
+                {
+                    Listener.Stop();
+                    Listener = null;
+                }
+            }
+            catch { }
+
+            try
+            {
+                if (TCPThread != null)
+                {
+                    TCPThread.Abort();
+                    TCPThread = null;
+                }
+            }
+            catch { }
+            //==========
+            try
+            {
+                if (UDPclient != null)
+                {
+                    UDPclient.Close();
+                    UDPclient = null;
+                }
+            }
+            catch { }
+
+            try
+            {
+                if (UDPThread != null)
+                {
+                    UDPThread.Abort();
+                    UDPThread = null;
+                }
+            }
+            catch { }
+        }
+
+        public IPAddress[] IPFilter { get; set; }
+        public int Port { get; set; }
+
+        public List<string> PullEntries()
+        {
+            var target = new List<string>();
+            PullEntries(target);
+            return target;
+        }
+        public void PullEntries(List<string> target)
+        {
+            PullEntries(target, new[] { IPAddress.Any });
+        }
+        public void PullEntries(List<string> target, IPAddress[] ipFilter)
+        {
+            lock (sources)
+            {
+                var keys = new List<IPAddress>(sources.Keys);
+                foreach (var key in keys)
+                {
+                    if (AllowIP(key, ipFilter))
+                    {
+                        var source = sources[key];
+                        lock (source)
+                        {
+                            target.AddRange(source.Entries.Select(e => e.Raw));
+                            source.Entries.Clear();
+                        }
+                    }
+                }
+            }
+        }
+        public void PurgeOldEntries(DateTime threshold)
+        {
+            lock (sources)
+            {
+                var keys = new List<IPAddress>(sources.Keys);
+                foreach (var key in keys)
+                {
+                    var source = sources[key];
+                    lock (source)
+                    {
+                        source.PurgeOldEntries(threshold);
+                    }
+                }
+            }
+        }
+
+        private bool AllowIP(IPAddress ip, IPAddress[] ipFilter)
+        {
+            if (ipFilter.Length == 1 && ipFilter[0] == IPAddress.Any)
+            {
+                return true;
+            }
+            for (int i = 0; i < ipFilter.Length; i++)
+            {
+                if (ipFilter[i].Equals(ip))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public IPAddress[] GetKnownIPs()
+        {
+            return sources.Keys.ToArray();
+        }
+        public DateTime LastMessageTimestampByIPs(IPAddress[] addresses)
+        {
+            var when = DateTime.MinValue;
+            foreach (var address in addresses)
+            {
+                SyslogServerMessageSourceState s;
+                if (sources.TryGetValue(address, out s))
+                {
+                    when = s.LastMessageTimestamp > when ? s.LastMessageTimestamp : when;
+                }
+            }
+            return when;
+        }
+
+        private void Run()
+        {
+            sources.Clear();
+            if (transportClientType == Core.Transport.UDP)
+            {
+                UDPThread = new Thread(UDP);
+                UDPThread.Start();
+            }
+            else if (transportClientType == Core.Transport.TCP || transportClientType == Core.Transport.TCPSSL)
+            {
+                TCPThread = new Thread(TCP);
+                TCPThread.Start();
+            }
+            else
+            {
+                UDPThread = new Thread(UDP);
+                UDPThread.Start();
+                TCPThread = new Thread(TCP);
+                TCPThread.Start();
+            }
+        }
+        private void TCP()
+        {
+            Listener = TcpListener.Create(Port);
+            try
+            {
+                Listener.Start();
+                while (true)
+                {
+                    TCPclient = Listener.AcceptTcpClient();
+
+                    if (transportClientType == Core.Transport.TCPSSL)
+                    {
+                        Thread t = new Thread(new ParameterizedThreadStart(TCPSSLReader));
+                        t.Start(TCPclient);
+                    }
+                    else
+                    {
+                        Thread t = new Thread(new ParameterizedThreadStart(TCPReader));
+                        t.Start(TCPclient);
+                    }
+                }
+            }
+            catch (SocketException ex)
+            {
+                Error = ex;
+                Log.Error("Syslog Server TCP SocketException: {0}", ex);
+            }
+            catch (Exception ex)
+            {
+                Error = ex;
+                Log.Error("Syslog Server TCP Error: {0}", ex);
+            }
+            finally
+            {
+                if (TCPclient != null)
+                {
+                    TCPclient.Close();
+                    TCPclient = null;
+                }
+                if (Listener != null)
+                {
+                    Listener.Stop();
+                    Listener = null;
+                }
+                TCPThread = null;
+            }
+        }
+        private void TCPReader(object threadParam)
+        {
+            TcpClient mClient = (TcpClient)threadParam;
+
+            int totalByteReceived = -1;
+            string pendingResponse = "";
+            int index = -1;
+
+            Byte[] bytes = new Byte[65536];
+            NetworkStream stream = mClient.GetStream();
+
+            var ep_ = mClient.Client.RemoteEndPoint as IPEndPoint;
+            var ep = ep_.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(ep_.Address.MapToIPv4(), ep_.Port) : ep_;
+
+            try
+            {
+                int i;
+                // Loop to receive all the data sent by the client.
+                while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                {
+                    var data = Encoding.ASCII.GetString(bytes, 0, i);
+                    pendingResponse += data.Replace('\0', '\n');
+                    while (pendingResponse != "")
+                    {
+                        totalByteReceived = -1;
+                        if (char.IsDigit(pendingResponse[0]))
+                        {
+                            index = pendingResponse.IndexOf(" ");
+                            if (index > -1 && int.TryParse(pendingResponse.Substring(0, index), out totalByteReceived))
+                            {
+                                index++;
+                                if (totalByteReceived + index >= pendingResponse.Length)
+                                {
+                                    break;
+                                }
+                                MessageWriter(ep, pendingResponse.Substring(index, totalByteReceived));
+                                pendingResponse = pendingResponse.Substring(totalByteReceived + index).TrimStart();
+                                continue;
+                            }
+                        }
+                        index = pendingResponse.IndexOf('\n');
+                        if (index > -1)
+                        {
+                            if (index == 0)
+                            {
+                                if (pendingResponse.Length > 1)
+                                {
+                                    pendingResponse = pendingResponse.Substring(1).TrimStart(' ');
+                                }
+                                else
+                                {
+                                    pendingResponse = "";
+                                }
+                                continue;
+                            }
+
+                            MessageWriter(ep, pendingResponse.Substring(0, index));
+                            if (index + 1 < pendingResponse.Length)
+                            {
+                                index++;
+                            }
+                            pendingResponse = pendingResponse.Substring(index).TrimStart(' ');
+                        }
+                        else
+                        {
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Error = ex;
+                Log.Error("Syslog Server TCP Reader Error: {0}", ex);
+            }
+            finally
+            {
+                if (pendingResponse != "")
+                {
+                    totalByteReceived = -1;
+                    index = pendingResponse.IndexOf(' ');
+                    if (char.IsDigit(pendingResponse[0]) && index > -1 && int.TryParse(pendingResponse.Substring(0, index), out totalByteReceived))
+                    {
+                        pendingResponse = pendingResponse.Substring(index).TrimStart();
+                    }
+                    MessageWriter(ep, pendingResponse);
+                }
+
+                stream.Close();
+                stream.Dispose();
+                stream = null;
+            }
+        }
+        private void TCPSSLReader(object threadParam)
+        {
+            TcpClient mClient = (TcpClient)threadParam;
+            SslStream sslStream = new SslStream(mClient.GetStream());
+
+            var ep = (IPEndPoint)mClient.Client.RemoteEndPoint;
+            sslStream.ReadTimeout = -1;
+            sslStream.WriteTimeout = -1;
+
+            sslStream.AuthenticateAsClient(ep.Address.ToString(), null, SslProtocols.Tls, false);
+
+            if (!sslStream.IsEncrypted)
+            {
+                throw new System.Security.SecurityException("Could not establish an encrypted connection");
+            }
+
+            int pos = -1, bufferSize;
+            String buffer = "";
+            byte[] bytes = new byte[65536];
+            try
+            {
+                while ((bufferSize = sslStream.Read(bytes, 0, bytes.Length)) != 0)
+                {
+                    if (buffer == "")
+                        pos = -1;
+
+                    buffer += Encoding.ASCII.GetString(bytes, 0, bufferSize);
+
+                    while (buffer != "")
+                    {
+                        pos = -1;
+                        if (char.IsDigit(buffer[0]))
+                        {
+                            var posT = buffer.IndexOf(" ");
+                            if (posT > -1)
+                            {
+                                int.TryParse(buffer.Substring(0, posT), out pos);
+                            }
+                        }
+
+                        if (pos != -1)
+                        {
+                            buffer = buffer.Substring(pos.ToString().Length).TrimStart();
+                            bytes = new byte[65536];
+                            bytes = Encoding.ASCII.GetBytes(buffer);
+
+                            if (pos > bytes.Length)
+                                break;
+
+                            var msg = Encoding.ASCII.GetString(bytes, 0, pos);
+                            MessageWriter(ep, msg);
+                            buffer = buffer.Replace(msg, "").TrimStart(' ');
+                        }
+                        else
+                        {
+                            break;
+                        }
+                    }
+                    bytes = new byte[65536];
+                }
+            }
+            catch (Exception ex)
+            {
+                Error = ex;
+                Log.Error("Syslog Server TCP SSL Reader Error: {0}", ex);
+            }
+            finally
+            {
+                if (buffer != "")
+                {
+                    MessageWriter(ep, buffer);
+                    buffer = "";
+                }
+
+                sslStream.Close();
+                sslStream.Dispose();
+                sslStream = null;
+            }
+        }
+        private bool ValidateServerCertificate(
+            object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            if (sslPolicyErrors == SslPolicyErrors.None)
+                return true;
+
+            Log.Error("Certificate error: {0}", sslPolicyErrors);
+
+            // Do not allow this client to communicate with unauthenticated servers.
+            return false;
+        }
+
+        private void UDP()
+        {
+            try
+            {
+                UDPclient = new UdpClient();
+                UDPclient.Client.Bind(new IPEndPoint(IPAddress.Any, Port));
+                IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
+                while (true)
+                {
+                    Byte[] receiveBytes = UDPclient.Receive(ref ep);
+                    string txt = Encoding.ASCII.GetString(receiveBytes);
+                    MessageWriter(ep, txt);
+                }
+            }
+            catch (ThreadAbortException)
+            { }
+            catch (Exception e)
+            {
+                Error = e;
+                Log.Error("Syslog Server Error: {0}", e);
+                this.UDPThread = null;
+                this.UDPclient = null;
+            }
+        }
+
+        private void MessageWriter(IPEndPoint endPoint, string data)
+        {
+            if (AllowIP(endPoint.Address, IPFilter))
+            {
+                LastMessageTimestamp = DateTime.Now;
+                if (data == "")
+                    return;
+
+                if (Log.Level == LogLevel.Loquacious)
+                {
+                    Log.Loquacious("SYSLOG ALLOWED {0}: {1}", endPoint.Address, data);
+                }
+                SyslogServerMessageSourceState state;
+                lock (sources)
+                {
+                    state = Support.Force(sources, endPoint.Address, endPoint);
+                }
+                try
+                {
+                    lock (state)
+                    {
+                        state.Entries.Add(new SyslogMessageEntry(data.Trim(' ', '\0', '\r', '\n')));
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Verbose("Error while handling syslog entry from {2} - '{1}': {0}", e, data, endPoint.Address);
+                }
+            }
+            else
+            {
+                if (Log.Level == LogLevel.Loquacious)
+                {
+                    Log.Loquacious("SYSLOG DENIED {0}: {1}", endPoint.Address, data);
+                }
+            }
+        }
+    }
+}
