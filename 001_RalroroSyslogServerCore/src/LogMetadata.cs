@@ -5,6 +5,106 @@ using System.Linq;
 
 namespace Ralroro.SyslogServer.Core
 {
+    #region LogMetadata
+
+    /// <summary>
+    /// The log metadata of every source, kept by SourceID and stored in Logs.json.
+    /// </summary>
+    public class LogMetadata
+    {
+        private readonly Dictionary<string, LogMetadataSource> sources = new Dictionary<string, LogMetadataSource>();
+
+        public LogMetadataSource GetSource(string sourceID)
+        {
+            lock (this.sources)
+            {
+                LogMetadataSource source;
+                this.sources.TryGetValue(sourceID, out source);
+                return source;
+            }
+        }
+
+        /// <summary>
+        /// The source is made on its first log.
+        /// </summary>
+        public void Increment(DateTime date, string sourceID, string log, int messages, long totalSize)
+        {
+            lock (this.sources)
+            {
+                LogMetadataSource source = Support.Force(this.sources, sourceID);
+                source.SourceID = sourceID;
+                lock (source.Logs)
+                    source.Increment(date, log, messages, totalSize);
+            }
+        }
+
+        public void Restore()
+        {
+            if (!File.Exists(Core.Settings.PathLogMetadata))
+                return;
+
+            JsonObject json;
+            using (StreamReader sr = new StreamReader(Core.Settings.PathLogMetadata))
+                json = JsonObject.Parse(sr.ReadToEnd());
+
+            lock (this.sources)
+            {
+                this.sources.Clear();
+                foreach (JsonObject item in json)
+                {
+                    LogMetadataSource source = new LogMetadataSource(item);
+                    this.sources[source.SourceID] = source;
+                }
+            }
+        }
+
+        public void Commit()
+        {
+            lock (this.sources)
+                Core.SafeCommit(Core.Settings.PathLogMetadata, (JsonObject)this.sources.Values.ToArray());
+        }
+
+        /// <summary>
+        /// Drops the logs and archives whose files are gone from disk, and takes their messages off
+        /// the source's statistics. Errors are logged, so the core thread goes on.
+        /// </summary>
+        public void CheckFiles()
+        {
+            try
+            {
+                lock (this.sources)
+                {
+                    foreach (LogMetadataSource source in this.sources.Values)
+                    {
+                        lock (source.Logs)
+                        {
+                            CheckFiles(source, source.Logs);
+                            CheckFiles(source, source.Archive);
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Error("Error while checking log files: {0}", e);
+            }
+        }
+
+        private static void CheckFiles(LogMetadataSource source, SortedList<string, LogMetadataEntry> entries)
+        {
+            foreach (KeyValuePair<string, LogMetadataEntry> item in entries.ToArray())
+            {
+                if (!File.Exists(item.Value.Log))
+                {
+                    Log.Notice("Log {0} of source {1} is no longer on disk, dropping it", item.Value.Log, source.SourceID);
+                    entries.Remove(item.Key);
+                    Core.Statistics.Subtract(source.SourceID, item.Value);
+                }
+            }
+        }
+    }
+
+    #endregion
     #region LogMetadataSource
 
     /// <summary>

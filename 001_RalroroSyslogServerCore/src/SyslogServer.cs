@@ -182,7 +182,7 @@ namespace Ralroro.SyslogServer.Core
         {
             PullEntries(target, new[] { IPAddress.Any });
         }
-        public void PullEntries(List<string> target, IPAddress[] ipFilter)
+        public void PullEntries(List<string> target, params IPAddress[] ipFilter)
         {
             lock (sources)
             {
@@ -350,7 +350,7 @@ namespace Ralroro.SyslogServer.Core
                             if (index > -1 && int.TryParse(pendingResponse.Substring(0, index), out totalByteReceived))
                             {
                                 index++;
-                                if (totalByteReceived + index >= pendingResponse.Length)
+                                if (totalByteReceived + index > pendingResponse.Length)
                                 {
                                     break;
                                 }
@@ -421,7 +421,7 @@ namespace Ralroro.SyslogServer.Core
             sslStream.ReadTimeout = -1;
             sslStream.WriteTimeout = -1;
 
-            sslStream.AuthenticateAsClient(ep.Address.ToString(), null, SslProtocols.Tls, false);
+            sslStream.AuthenticateAsServer(Core.TCPSSLCertificate, false, SslProtocols.Tls, false);
 
             if (!sslStream.IsEncrypted)
             {

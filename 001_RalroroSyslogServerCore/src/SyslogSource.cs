@@ -7,6 +7,7 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Security.Cryptography;
 using ICSharpCode.SharpZipLib.GZip;
+using Transport = Ralroro.SyslogServer.Core.Core.Transport;
 
 namespace Ralroro.SyslogServer.Core
 {
@@ -399,8 +400,8 @@ namespace Ralroro.SyslogServer.Core
         private string ConvertFormatParameters(string filename)
         {
             return filename
-                .Replace("{defaultlogpath}", Settings.PathLogs)
-                .Replace("{defaultarchivepath}", Settings.PathArchives)
+                .Replace("{defaultlogpath}", Core.Settings.PathLogs)
+                .Replace("{defaultarchivepath}", Core.Settings.PathArchives)
                 .Replace("{date}", "{0:yyyy-MM-dd}")
                 .Replace("{date:", "{0:")
                 .Replace("{sourceip}", "{1}")
@@ -456,7 +457,7 @@ namespace Ralroro.SyslogServer.Core
             // "{defaultlogpath}" is left alone because that token already expands to the default
             // path.
             if (!Path.IsPathRooted(LogFolder) && !LogFolder.StartsWith("{defaultlogpath}"))
-                return Path.Combine(Settings.PathLogs, GetFormattedLogFolder(timestamp));
+                return Path.Combine(Core.Settings.PathLogs, GetFormattedLogFolder(timestamp));
             return GetFormattedLogFolder(timestamp);
         }
 
@@ -464,7 +465,7 @@ namespace Ralroro.SyslogServer.Core
         {
             // The prefix test reads LogFolder, not ArchiveFolder.
             if (!Path.IsPathRooted(ArchiveFolder) && !LogFolder.StartsWith("{defaultarchivepath}"))
-                return Path.Combine(Settings.PathArchives, GetFormattedArchiveFolder(timestamp));
+                return Path.Combine(Core.Settings.PathArchives, GetFormattedArchiveFolder(timestamp));
             return GetFormattedArchiveFolder(timestamp);
         }
         /// <summary>
@@ -474,7 +475,7 @@ namespace Ralroro.SyslogServer.Core
         {
             try
             {
-                if (!Settings.InitConfigured)
+                if (!Core.Settings.InitConfigured)
                     return;
 
                 //Throttle checks for archives up to 1 hour, done in here since this is only called once per poll
@@ -532,7 +533,7 @@ namespace Ralroro.SyslogServer.Core
                     listener.PullEntries(entryCache, this.SourceIP);
 
                     //Increment by count, even if 0
-                    Statistics.Increment(this.ID, entryCache.Count);
+                    Core.Statistics.Increment(this.ID, entryCache.Count);
 
                     if (entryCache.Count > 0 && Enabled)
                     {
@@ -644,7 +645,7 @@ namespace Ralroro.SyslogServer.Core
 
                             // The file length is read after Flush, so the size recorded in the
                             // metadata includes this batch.
-                            LogMetadata.Increment(now, this.ID, activeFile, entryCache.Count, activeWriter.BaseStream.Length);
+                            Core.LogMetadata.Increment(now, this.ID, activeFile, entryCache.Count, activeWriter.BaseStream.Length);
                         }
                     }
                 }
@@ -671,7 +672,7 @@ namespace Ralroro.SyslogServer.Core
             if (ArchiveEnabled)
             {
                 //for all log files for this source, archive them if their dates fall before the Threshold
-                LogMetadataSource src = LogMetadata.GetSource(ID);
+                LogMetadataSource src = Core.LogMetadata.GetSource(ID);
                 if (src != null)
                 {
                     // Matches are collected first, because the loop below removes entries from
