@@ -142,7 +142,9 @@ namespace Ralroro.SyslogServer.Core
             {
                 if (TCPThread != null)
                 {
-                    TCPThread.Abort();
+                    // Closing the listener ends the thread; aborting it as well can crash Mono
+                    // when the abort lands while the thread is already leaving.
+                    TCPThread.Join(1000);
                     TCPThread = null;
                 }
             }
@@ -162,7 +164,7 @@ namespace Ralroro.SyslogServer.Core
             {
                 if (UDPThread != null)
                 {
-                    UDPThread.Abort();
+                    UDPThread.Join(1000);
                     UDPThread = null;
                 }
             }

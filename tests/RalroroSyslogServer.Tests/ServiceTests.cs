@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using Ralroro.SyslogServer.Core;
+using Xunit;
+
+namespace Ralroro.SyslogServer.Tests
+{
+	public class ServiceTests
+	{
+		[Fact]
+		public void ServiceUnderMonoServiceAnswersVersionAndStopsOnSigterm()
+		{
+			var data = RunningCore.NewDataPath();
+			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalroroSyslogServerService.exe");
+			var info = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(data, "service.lock") + " \"" + exe + "\"")
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+			};
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+
+			using (var service = Process.Start(info))
+			{
+				service.BeginOutputReadLine();
+				try
+				{
+					string version = null;
+					RunningCore.WaitFor(() =>
+					{
+						try
+						{
+							version = (string)RunningCore.Call("AppInfo/Version");
+							return true;
+						}
+						catch (WebException)
+						{
+							return false;
+						}
+					}, 30);
+					Assert.Equal(typeof(JsonObject).Assembly.GetName().Version.ToString(), version);
+					Assert.True(File.Exists(Path.Combine(data, "SyslogServer.log")));
+
+					Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+					Assert.True(service.WaitForExit(20000));
+				}
+				finally
+				{
+					if (!service.HasExited)
+						service.Kill();
+				}
+			}
+		}
+	}
+}
