@@ -32,13 +32,16 @@ namespace Ralroro.SyslogServer.Tests
 		public string DataPath { get; private set; }
 
 		/// <summary>
-		/// settingsJson, when given, is the Settings.json that Core.Init restores.
+		/// settingsJson, when given, is the Settings.json that Core.Init restores; prepare gets the
+		/// data folder before that.
 		/// </summary>
-		public RunningCore(string settingsJson = null)
+		public RunningCore(string settingsJson = null, Action<string> prepare = null)
 		{
 			DataPath = NewDataPath();
 			if (settingsJson != null)
 				File.WriteAllText(Path.Combine(DataPath, "Settings.json"), settingsJson);
+			if (prepare != null)
+				prepare(DataPath);
 			Core.Core.Init();
 			Core.Core.Start();
 			Thread.Sleep(500);
