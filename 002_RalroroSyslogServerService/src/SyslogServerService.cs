@@ -12,8 +12,8 @@ namespace Ralroro.SyslogServer.Service
 
         protected override void OnStart(string[] args)
         {
-            // OnStart always returns normally, so Windows reports the service running even if Init
-            // or Start failed.
+            // A failed Init or Start is logged, what it started is stopped, and the error is thrown
+            // on, so the service does not report running.
             try
             {
                 Console.WriteLine("Starting core");
@@ -22,7 +22,9 @@ namespace Ralroro.SyslogServer.Service
             }
             catch (Exception ex)
             {
-                Console.WriteLine("FATAL: Service OnStart: " + ex);
+                Core.Log.Fatal("Service OnStart: {0}", ex);
+                OnStop();
+                throw;
             }
         }
 
@@ -36,7 +38,7 @@ namespace Ralroro.SyslogServer.Service
             }
             catch (Exception ex)
             {
-                Console.WriteLine("FATAL: Service OnStop: " + ex);
+                Core.Log.Fatal("Service OnStop: {0}", ex);
             }
         }
     }

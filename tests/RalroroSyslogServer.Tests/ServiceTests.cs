@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using Microsoft.Win32;
 using Ralroro.SyslogServer.Core;
 using Xunit;
 
@@ -9,10 +10,8 @@ namespace Ralroro.SyslogServer.Tests
 {
 	public class ServiceTests
 	{
-		[Fact]
-		public void ServiceUnderMonoServiceAnswersVersionAndStopsOnSigterm()
+		private static Process StartService(string data)
 		{
-			var data = RunningCore.NewDataPath();
 			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalroroSyslogServerService.exe");
 			var info = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(data, "service.lock") + " \"" + exe + "\"")
 			{
@@ -20,10 +19,17 @@ namespace Ralroro.SyslogServer.Tests
 				RedirectStandardOutput = true,
 			};
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			var service = Process.Start(info);
+			service.BeginOutputReadLine();
+			return service;
+		}
 
-			using (var service = Process.Start(info))
+		[Fact]
+		public void ServiceUnderMonoServiceAnswersVersionAndStopsOnSigterm()
+		{
+			var data = RunningCore.NewDataPath();
+			using (var service = StartService(data))
 			{
-				service.BeginOutputReadLine();
 				try
 				{
 					string version = null;
@@ -44,6 +50,30 @@ namespace Ralroro.SyslogServer.Tests
 
 					Process.Start("kill", "-TERM " + service.Id).WaitForExit();
 					Assert.True(service.WaitForExit(20000));
+				}
+				finally
+				{
+					if (!service.HasExited)
+						service.Kill();
+				}
+			}
+		}
+
+		[Fact]
+		public void ServiceWhoseCoreCannotStartExitsWithAnError()
+		{
+			var data = RunningCore.NewDataPath();
+			var file = Path.Combine(data, "a file");
+			File.WriteAllText(file, "");
+			using (var key = Registry.LocalMachine.CreateSubKey(RunningCore.RegistryKey))
+				key.SetValue("DataPath", Path.Combine(file, "data"));
+
+			using (var service = StartService(data))
+			{
+				try
+				{
+					Assert.True(service.WaitForExit(30000));
+					Assert.NotEqual(0, service.ExitCode);
 				}
 				finally
 				{
