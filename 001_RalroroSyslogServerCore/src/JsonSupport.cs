@@ -36,7 +36,7 @@ namespace Ralroro.SyslogServer.Core
 					for (var i = 0; i < arr.Length; i++)
 					{
 						var elem = arr.GetValue(i);
-						if (IsJsonValueType(elem.GetType()))
+						if (IsJsonValueType(elem == null ? null : elem.GetType()))
 							sb.Append(ToJsonValue(elem));
 						else
 							sb.Append(ToJson(elem));
@@ -58,7 +58,7 @@ namespace Ralroro.SyslogServer.Core
 					sb.Append("\"Items\": [");
 					foreach (var elem in arr)
 					{
-						if (IsJsonValueType(elem.GetType()))
+						if (IsJsonValueType(elem == null ? null : elem.GetType()))
 							sb.Append(ToJsonValue(elem));
 						else
 							sb.Append(ToJson(elem));
@@ -83,7 +83,7 @@ namespace Ralroro.SyslogServer.Core
 							sb.Append("\": ");
 							if (IsJsonValueType(p.PropertyType))
 								sb.Append(ToJsonValue(p.GetGetMethod().Invoke(o, new object[] { })));
-							else if (p.PropertyType.IsArray)
+							else if (p.PropertyType.IsArray && p.GetValue(o, null) != null)
 							{
 								var arr = (Array)p.GetValue(o, null);
 								sb.Append('[');
@@ -167,7 +167,7 @@ namespace Ralroro.SyslogServer.Core
 						}
 					default:
 						{
-							sb.Append("{" + ((int)c).ToString() + "}");
+							sb.Append("\\u" + ((int)c).ToString("x4"));
 							break;
 						}
 				}
@@ -242,8 +242,10 @@ namespace Ralroro.SyslogServer.Core
 			}
 			else if (t == typeof(DateTime))
 				return (UseUTC ? Support.ToUnixEpochUTC((DateTime)o) : Support.ToUnixEpoch((DateTime)o)).ToString(CultureInfo.InvariantCulture);
-			else if (t == typeof(float))
+			else if (t == typeof(float) || t == typeof(double))
 				return SafeNumericToJson(o);
+			else if (t == typeof(decimal))
+				return ((decimal)o).ToString(CultureInfo.InvariantCulture);
 			return o.ToString();
 		}
 
@@ -301,6 +303,11 @@ namespace Ralroro.SyslogServer.Core
 					indentLevel--;
 					NextLine();
 					result.Append(input[i]);
+				}
+				else if (inString && input[i] == '\\' && i + 1 < input.Length)
+				{
+					result.Append(input[i]);
+					result.Append(input[++i]);
 				}
 				else if (input[i] == '\'' || input[i] == '\"')
 				{

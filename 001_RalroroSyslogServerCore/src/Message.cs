@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,12 +76,12 @@ namespace Ralroro.SyslogServer.Core
         }
 
         /// <summary>
-        /// Fixed at 2 and written right after the priority in TCPMessage's header, as in
-        /// "&lt;14&gt;2".
+        /// Fixed at 1, the structured syslog format's only version, and written right after the
+        /// priority in TCPMessage's header, as in "&lt;14&gt;1".
         /// </summary>
         public int Version
         {
-            get { return 2; }
+            get { return 1; }
         }
 
         public Facility Facility { get; set; }
@@ -151,12 +152,11 @@ namespace Ralroro.SyslogServer.Core
                 message.Append("<").Append(priority.ToString()).Append(">");
                 message.Append(Version);
                 
-                // With no timestamp a blank is written in its place, giving two spaces between
-                // fields.
+                // With no timestamp the nil value "-" is written in its place.
                 if (TimeStamp != null)
-                    message.Append(" ").Append(TimeStamp.Value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffK"));
+                    message.Append(" ").Append(TimeStamp.Value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffK", CultureInfo.InvariantCulture));
                 else
-                    message.Append(" ").Append(" ");
+                    message.Append(" ").Append("-");
 
                 maxField = Source;
 
@@ -237,6 +237,9 @@ namespace Ralroro.SyslogServer.Core
                     message.Append("]");
                 }
             }
+            // With a header and no structured data the nil value "-" stands in its field.
+            else if (AddHeader)
+                message.Append(" -");
 
             // A space always comes before the body, so with no header and no structured data the
             // result starts with a space.

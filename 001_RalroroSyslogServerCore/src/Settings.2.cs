@@ -103,8 +103,9 @@ namespace Ralroro.SyslogServer.Core
         Core.Settings.AuthEnabled = (bool)data["authEnabled"];
         Core.Settings.AuthUsername = (string)data["authUsername"];
         
-        // An empty password keeps the stored hash; only a non-empty one is hashed and replaces it.
-        if ((string)data["authPassword"] != "")
+        // An empty or missing password keeps the stored hash; only a non-empty one is hashed and
+        // replaces it.
+        if (!string.IsNullOrEmpty((string)data["authPassword"]))
           Core.Settings.AuthPassword = Core.HashPassword((string)data["authPassword"]);
 
         Core.Settings.Propagate();

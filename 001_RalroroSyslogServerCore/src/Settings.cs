@@ -38,6 +38,8 @@ namespace Ralroro.SyslogServer.Core
                     Log.Error("Unable to read path settings from registry, defaulting to {0}. Error: {1}", dataPath, e);
                     this.PathData = dataPath;
                 }
+                if (key != null)
+                    key.Close();
 
             }
             catch (Exception e)

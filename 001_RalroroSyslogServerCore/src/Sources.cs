@@ -169,8 +169,8 @@ namespace Ralroro.SyslogServer.Core
                   JsonObject.NewObject()
                     .Append("date", date)
                     .Append("messages", sss.MessagesByDate[date])
-                    .Append("size", (int)sourceLogMetadata.Logs.Where(log => { return log.Value.Dates.ContainsKey(date); }).Select(log => { return log.Value.Dates[date].Size; }).Sum())
-                    .Append("archiveSize", (int)sourceLogMetadata.Archive.Where(log => { return log.Value.Dates.ContainsKey(date); }).Select(log => { return log.Value.Dates[date].ArchiveSize; }).Sum())
+                    .Append("size", (int)sourceLogMetadata.Logs.Where(log => { return log.Value != null && log.Value.Dates.ContainsKey(date); }).Select(log => { return log.Value.Dates[date].Size; }).Sum())
+                    .Append("archiveSize", (int)sourceLogMetadata.Archive.Where(log => { return log.Value != null && log.Value.Dates.ContainsKey(date); }).Select(log => { return log.Value.Dates[date].ArchiveSize; }).Sum())
                 );
               }
             }

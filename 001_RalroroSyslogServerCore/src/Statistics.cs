@@ -133,17 +133,18 @@ namespace Ralroro.SyslogServer.Core
 
 
         /// <summary>
-        /// Enumerates the live dictionary without the lock, so an Increment for a new source during
-        /// enumeration throws.
+        /// Enumerates a copy taken under the lock, so an Increment for a new source during
+        /// enumeration does not disturb it.
         /// </summary>
         public IEnumerator<SyslogSourceStatistics> GetEnumerator()
         {
-            return statistics.Values.GetEnumerator();
+            lock (statistics)
+                return statistics.Values.ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return statistics.Values.GetEnumerator();
+            return GetEnumerator();
         }
 
         #endregion

@@ -237,17 +237,21 @@ namespace Ralroro.SyslogServer.Core
 
         public IPAddress[] GetKnownIPs()
         {
-            return sources.Keys.ToArray();
+            lock (sources)
+                return sources.Keys.ToArray();
         }
         public DateTime LastMessageTimestampByIPs(IPAddress[] addresses)
         {
             var when = DateTime.MinValue;
-            foreach (var address in addresses)
+            lock (sources)
             {
-                SyslogServerMessageSourceState s;
-                if (sources.TryGetValue(address, out s))
+                foreach (var address in addresses)
                 {
-                    when = s.LastMessageTimestamp > when ? s.LastMessageTimestamp : when;
+                    SyslogServerMessageSourceState s;
+                    if (sources.TryGetValue(address, out s))
+                    {
+                        when = s.LastMessageTimestamp > when ? s.LastMessageTimestamp : when;
+                    }
                 }
             }
             return when;
@@ -419,22 +423,23 @@ namespace Ralroro.SyslogServer.Core
             TcpClient mClient = (TcpClient)threadParam;
             SslStream sslStream = new SslStream(mClient.GetStream());
 
-            var ep = (IPEndPoint)mClient.Client.RemoteEndPoint;
+            var ep_ = (IPEndPoint)mClient.Client.RemoteEndPoint;
+            var ep = ep_.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(ep_.Address.MapToIPv4(), ep_.Port) : ep_;
             sslStream.ReadTimeout = -1;
             sslStream.WriteTimeout = -1;
-
-            sslStream.AuthenticateAsServer(Core.TCPSSLCertificate, false, SslProtocols.Tls, false);
-
-            if (!sslStream.IsEncrypted)
-            {
-                throw new System.Security.SecurityException("Could not establish an encrypted connection");
-            }
 
             int pos = -1, bufferSize;
             String buffer = "";
             byte[] bytes = new byte[65536];
             try
             {
+                sslStream.AuthenticateAsServer(Core.TCPSSLCertificate, false, SslProtocols.Tls, false);
+
+                if (!sslStream.IsEncrypted)
+                {
+                    throw new System.Security.SecurityException("Could not establish an encrypted connection");
+                }
+
                 while ((bufferSize = sslStream.Read(bytes, 0, bytes.Length)) != 0)
                 {
                     if (buffer == "")
@@ -450,12 +455,16 @@ namespace Ralroro.SyslogServer.Core
                             var posT = buffer.IndexOf(" ");
                             if (posT > -1)
                             {
-                                int.TryParse(buffer.Substring(0, posT), out pos);
+                                if (!int.TryParse(buffer.Substring(0, posT), out pos))
+                                    pos = -1;
                             }
                         }
 
                         if (pos != -1)
                         {
+                            // A frame not yet complete keeps its length until more data comes.
+                            if (buffer.IndexOf(" ") + 1 + pos > buffer.Length)
+                                break;
                             buffer = buffer.Substring(pos.ToString().Length).TrimStart();
                             bytes = new byte[65536];
                             bytes = Encoding.ASCII.GetBytes(buffer);
@@ -465,7 +474,7 @@ namespace Ralroro.SyslogServer.Core
 
                             var msg = Encoding.ASCII.GetString(bytes, 0, pos);
                             MessageWriter(ep, msg);
-                            buffer = buffer.Replace(msg, "").TrimStart(' ');
+                            buffer = buffer.Substring(pos).TrimStart(' ');
                         }
                         else
                         {
@@ -551,6 +560,7 @@ namespace Ralroro.SyslogServer.Core
                 {
                     lock (state)
                     {
+                        state.LastMessageTimestamp = DateTime.Now;
                         state.Entries.Add(new SyslogMessageEntry(data.Trim(' ', '\0', '\r', '\n')));
                     }
                 }

@@ -14,7 +14,8 @@ namespace Ralroro.SyslogServer.Core
             if (status == TaskStatus.Stopping)
                 return null;
 
-            CheckInit();
+            lock (listeners)
+                CheckInit();
             SyslogServer server;
             lock (listeners)
             {
@@ -54,6 +55,8 @@ namespace Ralroro.SyslogServer.Core
                     }
                 });
 
+                // Running is set first, or the thread could find its loop condition false and end.
+                status = TaskStatus.Running;
                 listenerCleanThread.Start();
 
                 Core.HookStop(() =>
@@ -73,8 +76,6 @@ namespace Ralroro.SyslogServer.Core
 
                     return true;
                 });
-
-                status = TaskStatus.Running;
             }
         }
 

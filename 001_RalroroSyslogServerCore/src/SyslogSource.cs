@@ -618,13 +618,15 @@ namespace Ralroro.SyslogServer.Core
                                         }
                                     }
 
-                                    if (forwardClient == null)
+                                    // The client is built only once the forward host has an address.
+                                    if (forwardClient == null && !ForwardIP.Equals(IPAddress.Any))
                                         forwardClient = new SyslogClient(ForwardIP.ToString(), ForwardPort, ForwardingTransportType); //Specifying transport type for easier identification
 
                                     // Messages are forwarded one at a time, before the priority is
                                     // removed, so the receiving server gets the original "<PRI>"
                                     // header.
-                                    forwardClient.SendRaw(data);
+                                    if (forwardClient != null)
+                                        forwardClient.SendRaw(data);
                                 }
 
                                 string rawData = data;

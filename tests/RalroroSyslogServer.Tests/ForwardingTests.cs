@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -55,6 +56,24 @@ namespace Ralroro.SyslogServer.Tests
 			finally
 			{
 				target.Stop();
+			}
+		}
+
+		[Fact]
+		public void ForwardingGoesToTheForwardHostOnceItResolves()
+		{
+			using (var target = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+			using (new RunningCore(Configured(15194, LocalSource(15194, ",\"forwardEnabled\":true,\"forwardHost\":\"unresolved.invalid\",\"forwardPort\":"
+				+ ((IPEndPoint)target.Client.LocalEndPoint).Port))))
+			{
+				SendUdp(15194, "<14>not yet");
+				WaitForLog("not yet");
+				Core.Core.Settings.Sources.Single().ForwardHost = "127.0.0.2";
+				SendUdp(15194, "<14>now");
+
+				target.Client.ReceiveTimeout = 10000;
+				var from = new IPEndPoint(IPAddress.Any, 0);
+				Assert.Equal("<14>now", Encoding.UTF8.GetString(target.Receive(ref from)));
 			}
 		}
 

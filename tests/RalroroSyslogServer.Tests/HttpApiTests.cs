@@ -76,8 +76,9 @@ namespace Ralroro.SyslogServer.Tests
 					.Append("autoDiscover", true)
 					.Append("authEnabled", false)
 					.Append("authUsername", "root");
-				Assert.True((bool)Call("Settings/SetGlobalSettings", global.Append("authPassword", "").Stringify()));
-				Assert.Equal(global.Stringify().Replace(",\"authPassword\":\"\"", ""), Call("Settings/GlobalSettings").Stringify());
+				// With no password the stored one stays.
+				Assert.True((bool)Call("Settings/SetGlobalSettings", global.Stringify()));
+				Assert.Equal(global.Stringify(), Call("Settings/GlobalSettings").Stringify());
 				Assert.True(Directory.Exists(Path.Combine(core.DataPath, "OtherLogs")));
 				Assert.Equal(Core.Core.HashPassword("admin"), Core.Core.Settings.AuthPassword);
 			}

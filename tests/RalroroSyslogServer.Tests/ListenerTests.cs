@@ -78,6 +78,7 @@ namespace Ralroro.SyslogServer.Tests
 					});
 				Assert.All(entries, e => Assert.Equal("<14>mine", e));
 				Assert.Contains("x", server.PullEntries());
+				Assert.NotEqual(DateTime.MinValue, server.LastMessageTimestampByIPs(new[] { IPAddress.Loopback }));
 			}
 			finally
 			{
@@ -93,22 +94,48 @@ namespace Ralroro.SyslogServer.Tests
 			server.Start();
 			try
 			{
+				// A client that fails the handshake is dropped, and the listener goes on.
+				using (var plain = Connect(15145))
+				{
+					plain.GetStream().Write(Encoding.ASCII.GetBytes("not tls\n"), 0, 8);
+					plain.ReceiveTimeout = 10000;
+					Assert.Equal(0, plain.GetStream().Read(new byte[1], 0, 1));
+				}
+
+				var entries = new List<string>();
 				using (var client = Connect(15145))
 				using (var tls = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
 				{
 					tls.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false);
-					var bytes = Encoding.ASCII.GetBytes(Frame("<14>over tls one") + Frame("<14>over tls two"));
-					tls.Write(bytes, 0, bytes.Length);
-					tls.Flush();
+					Action<string> write = text =>
+					{
+						var bytes = Encoding.ASCII.GetBytes(text);
+						tls.Write(bytes, 0, bytes.Length);
+						tls.Flush();
+					};
+					write(Frame("<14>over tls one") + Frame("<14>over tls one"));
+					// One frame in two writes.
+					write(Frame("<14>over tls two").Substring(0, 10));
+					System.Threading.Thread.Sleep(300);
+					write(Frame("<14>over tls two").Substring(10));
 
-					var entries = new List<string>();
 					WaitFor(() =>
 					{
-						server.PullEntries(entries);
-						return entries.Count == 2;
+						server.PullEntries(entries, IPAddress.Loopback);
+						return entries.Count == 3;
 					});
-					Assert.Equal(new[] { "<14>over tls one", "<14>over tls two" }, entries);
+					Assert.Equal(new[] { "<14>over tls one", "<14>over tls one", "<14>over tls two" }, entries);
+
+					// Text that starts with a digit but no length is kept whole until the connection closes.
+					write("2026-01-02 unframed");
 				}
+				entries.Clear();
+				WaitFor(() =>
+				{
+					server.PullEntries(entries, IPAddress.Loopback);
+					return entries.Count == 1;
+				});
+				Assert.Equal("2026-01-02 unframed", entries.Single());
 			}
 			finally
 			{
