@@ -30,8 +30,8 @@ namespace Ralroro.SyslogServer.Core
         // An empty list, or one whose first port is 0, is rejected with false.
         if ((int)data["length"] > 0 && (int)data[0] != 0)
         {
-          bool same = true;
-          // same stays true unless the counts match; with equal counts it ends true only when some
+          bool changed = true;
+          // changed stays true unless the counts match; with equal counts it ends true only when some
           // sent port is missing from the current list, so an identical set is not saved.
           if ((int)data["length"] == Core.Settings.ListenPorts.ToArray().Length)
           {
@@ -39,24 +39,24 @@ namespace Ralroro.SyslogServer.Core
 
             foreach (JsonObject port in data)
             {
-              bool found = true;
+              bool missing = true;
               foreach (int p in arr)
                 if (p == (int)port)
-                  found = false;
+                  missing = false;
 
-              if (found)
+              if (missing)
               {
-                same = true;
+                changed = true;
                 break;
               }
 
-              same = false;
+              changed = false;
             }
           }
 
           // Ports are replaced as a whole, then Propagate runs before Commit, the same order as
           // the other settings writes.
-          if (same)
+          if (changed)
           {
             Core.Settings.ListenPorts.Clear();
             foreach (JsonObject port in data)
