@@ -397,9 +397,9 @@ namespace Ralroro.SyslogServer.Core
         /// the timestamp, 1 the source IP, 2 the host, 3 the port, 4 the name and 5 the display
         /// name. Example: "{host}-{date}.log" becomes "{2}-{0:yyyy-MM-dd}.log".
         /// </summary>
-        private string ConvertFormatParameters(string filename)
+        private string ConvertFormatParameters(string template)
         {
-            return filename
+            return template
                 .Replace("{defaultlogpath}", Core.Settings.PathLogs)
                 .Replace("{defaultarchivepath}", Core.Settings.PathArchives)
                 .Replace("{date}", "{0:yyyy-MM-dd}")
@@ -545,10 +545,10 @@ namespace Ralroro.SyslogServer.Core
                         // CopyFrom cannot happen between choosing the file and writing to it.
                         lock (writeLock)
                         {
-                            string filename = GetLogFolderPath(now);
-                            if (!Directory.Exists(filename))
-                                Directory.CreateDirectory(filename);
-                            string logfile = Path.Combine(filename, GetFormattedLogFilename(now));
+                            string folder = GetLogFolderPath(now);
+                            if (!Directory.Exists(folder))
+                                Directory.CreateDirectory(folder);
+                            string logfile = Path.Combine(folder, GetFormattedLogFilename(now));
                             // A different path, for example a new date in the file name, closes
                             // the old file first, and CloseWriter writes that file's checksum.
                             if (activeFile != null && logfile != activeFile)
@@ -824,9 +824,9 @@ namespace Ralroro.SyslogServer.Core
                             {
                                 // The checksum still describes the uncompressed log, and it is
                                 // renamed to sit next to the archive.
-                                string newHashFile = Path.ChangeExtension(file, ".sha256");
-                                if (File.Exists(newHashFile))
-                                    File.Move(newHashFile, Path.ChangeExtension(newFile, ".sha256"));
+                                string hashFile = Path.ChangeExtension(file, ".sha256");
+                                if (File.Exists(hashFile))
+                                    File.Move(hashFile, Path.ChangeExtension(newFile, ".sha256"));
                             }
                             catch (Exception ex)
                             {
