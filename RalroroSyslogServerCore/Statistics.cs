@@ -228,7 +228,7 @@ namespace Ralroro.SyslogServer.Core
             {
                 DateTime now = DateTime.Now;
                 var today = now.Date;
-                var quantise = now.Quantise(T15m);
+                var slot = now.Quantise(T15m);
 
                 long count;
                 if (!this.MessagesByDate.TryGetValue(today, out count))
@@ -244,11 +244,11 @@ namespace Ralroro.SyslogServer.Core
                     // The bucket is taken from lastUpdate, so when the 15-minute slot has changed
                     // the finished slot gets the mean of its per-second counts, e.g. 10, 20 and 30
                     // give 20.
-                    DateTime newQ = this.lastUpdate.Quantise(T15m);
+                    DateTime lastUpdateSlot = this.lastUpdate.Quantise(T15m);
 
-                    if (newQ != quantise)
+                    if (lastUpdateSlot != slot)
                     {
-                        this.MessagesPerSecondBy15m[newQ] = (long)this.MessagesPerSecond15mHistory.Average();
+                        this.MessagesPerSecondBy15m[lastUpdateSlot] = (long)this.MessagesPerSecond15mHistory.Average();
                         this.MessagesPerSecond15mHistory.Clear();
                     }
                     this.lastUpdate = now;
