@@ -327,17 +327,17 @@ namespace Ralroro.SyslogServer.Core
         }
         private void TCPReader(object threadParam)
         {
-            TcpClient mClient = (TcpClient)threadParam;
+            TcpClient client = (TcpClient)threadParam;
 
-            int totalByteReceived = -1;
-            string pendingResponse = "";
+            int messageLength = -1;
+            string buffer = "";
             int index = -1;
 
             Byte[] bytes = new Byte[65536];
-            NetworkStream stream = mClient.GetStream();
+            NetworkStream stream = client.GetStream();
 
-            var ep_ = mClient.Client.RemoteEndPoint as IPEndPoint;
-            var ep = ep_.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(ep_.Address.MapToIPv4(), ep_.Port) : ep_;
+            var remoteEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
+            var ep = remoteEndPoint.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(remoteEndPoint.Address.MapToIPv4(), remoteEndPoint.Port) : remoteEndPoint;
 
             try
             {
@@ -346,47 +346,47 @@ namespace Ralroro.SyslogServer.Core
                 while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
                 {
                     var data = Encoding.ASCII.GetString(bytes, 0, i);
-                    pendingResponse += data.Replace('\0', '\n');
-                    while (pendingResponse != "")
+                    buffer += data.Replace('\0', '\n');
+                    while (buffer != "")
                     {
-                        totalByteReceived = -1;
-                        if (char.IsDigit(pendingResponse[0]))
+                        messageLength = -1;
+                        if (char.IsDigit(buffer[0]))
                         {
-                            index = pendingResponse.IndexOf(" ");
-                            if (index > -1 && int.TryParse(pendingResponse.Substring(0, index), out totalByteReceived))
+                            index = buffer.IndexOf(" ");
+                            if (index > -1 && int.TryParse(buffer.Substring(0, index), out messageLength))
                             {
                                 index++;
-                                if (totalByteReceived + index > pendingResponse.Length)
+                                if (messageLength + index > buffer.Length)
                                 {
                                     break;
                                 }
-                                MessageWriter(ep, pendingResponse.Substring(index, totalByteReceived));
-                                pendingResponse = pendingResponse.Substring(totalByteReceived + index).TrimStart();
+                                MessageWriter(ep, buffer.Substring(index, messageLength));
+                                buffer = buffer.Substring(messageLength + index).TrimStart();
                                 continue;
                             }
                         }
-                        index = pendingResponse.IndexOf('\n');
+                        index = buffer.IndexOf('\n');
                         if (index > -1)
                         {
                             if (index == 0)
                             {
-                                if (pendingResponse.Length > 1)
+                                if (buffer.Length > 1)
                                 {
-                                    pendingResponse = pendingResponse.Substring(1).TrimStart(' ');
+                                    buffer = buffer.Substring(1).TrimStart(' ');
                                 }
                                 else
                                 {
-                                    pendingResponse = "";
+                                    buffer = "";
                                 }
                                 continue;
                             }
 
-                            MessageWriter(ep, pendingResponse.Substring(0, index));
-                            if (index + 1 < pendingResponse.Length)
+                            MessageWriter(ep, buffer.Substring(0, index));
+                            if (index + 1 < buffer.Length)
                             {
                                 index++;
                             }
-                            pendingResponse = pendingResponse.Substring(index).TrimStart(' ');
+                            buffer = buffer.Substring(index).TrimStart(' ');
                         }
                         else
                         {
@@ -402,15 +402,15 @@ namespace Ralroro.SyslogServer.Core
             }
             finally
             {
-                if (pendingResponse != "")
+                if (buffer != "")
                 {
-                    totalByteReceived = -1;
-                    index = pendingResponse.IndexOf(' ');
-                    if (char.IsDigit(pendingResponse[0]) && index > -1 && int.TryParse(pendingResponse.Substring(0, index), out totalByteReceived))
+                    messageLength = -1;
+                    index = buffer.IndexOf(' ');
+                    if (char.IsDigit(buffer[0]) && index > -1 && int.TryParse(buffer.Substring(0, index), out messageLength))
                     {
-                        pendingResponse = pendingResponse.Substring(index).TrimStart();
+                        buffer = buffer.Substring(index).TrimStart();
                     }
-                    MessageWriter(ep, pendingResponse);
+                    MessageWriter(ep, buffer);
                 }
 
                 stream.Close();
@@ -420,15 +420,15 @@ namespace Ralroro.SyslogServer.Core
         }
         private void TCPSSLReader(object threadParam)
         {
-            TcpClient mClient = (TcpClient)threadParam;
-            SslStream sslStream = new SslStream(mClient.GetStream());
+            TcpClient client = (TcpClient)threadParam;
+            SslStream sslStream = new SslStream(client.GetStream());
 
-            var ep_ = (IPEndPoint)mClient.Client.RemoteEndPoint;
-            var ep = ep_.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(ep_.Address.MapToIPv4(), ep_.Port) : ep_;
+            var remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
+            var ep = remoteEndPoint.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(remoteEndPoint.Address.MapToIPv4(), remoteEndPoint.Port) : remoteEndPoint;
             sslStream.ReadTimeout = -1;
             sslStream.WriteTimeout = -1;
 
-            int pos = -1, bufferSize;
+            int messageLength = -1, bytesRead;
             String buffer = "";
             byte[] bytes = new byte[65536];
             try
@@ -440,41 +440,41 @@ namespace Ralroro.SyslogServer.Core
                     throw new System.Security.SecurityException("Could not establish an encrypted connection");
                 }
 
-                while ((bufferSize = sslStream.Read(bytes, 0, bytes.Length)) != 0)
+                while ((bytesRead = sslStream.Read(bytes, 0, bytes.Length)) != 0)
                 {
                     if (buffer == "")
-                        pos = -1;
+                        messageLength = -1;
 
-                    buffer += Encoding.ASCII.GetString(bytes, 0, bufferSize);
+                    buffer += Encoding.ASCII.GetString(bytes, 0, bytesRead);
 
                     while (buffer != "")
                     {
-                        pos = -1;
+                        messageLength = -1;
                         if (char.IsDigit(buffer[0]))
                         {
-                            var posT = buffer.IndexOf(" ");
-                            if (posT > -1)
+                            var index = buffer.IndexOf(" ");
+                            if (index > -1)
                             {
-                                if (!int.TryParse(buffer.Substring(0, posT), out pos))
-                                    pos = -1;
+                                if (!int.TryParse(buffer.Substring(0, index), out messageLength))
+                                    messageLength = -1;
                             }
                         }
 
-                        if (pos != -1)
+                        if (messageLength != -1)
                         {
                             // A frame not yet complete keeps its length until more data comes.
-                            if (buffer.IndexOf(" ") + 1 + pos > buffer.Length)
+                            if (buffer.IndexOf(" ") + 1 + messageLength > buffer.Length)
                                 break;
-                            buffer = buffer.Substring(pos.ToString().Length).TrimStart();
+                            buffer = buffer.Substring(messageLength.ToString().Length).TrimStart();
                             bytes = new byte[65536];
                             bytes = Encoding.ASCII.GetBytes(buffer);
 
-                            if (pos > bytes.Length)
+                            if (messageLength > bytes.Length)
                                 break;
 
-                            var msg = Encoding.ASCII.GetString(bytes, 0, pos);
+                            var msg = Encoding.ASCII.GetString(bytes, 0, messageLength);
                             MessageWriter(ep, msg);
-                            buffer = buffer.Substring(pos).TrimStart(' ');
+                            buffer = buffer.Substring(messageLength).TrimStart(' ');
                         }
                         else
                         {
