@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Net;
 
@@ -17,8 +16,7 @@ namespace Ralroro.SyslogServer.Core
         if (!Core.VerifyLogin(context, request))
           return null;
 
-        // The cast to Array selects the array form of the JsonObject conversion.
-        return (Array)Core.Settings.ListenPorts.ToArray();
+        return Core.Settings.ListenPorts.ToArray();
       }
 
       //set ports

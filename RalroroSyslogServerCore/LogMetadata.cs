@@ -61,7 +61,7 @@ namespace Ralroro.SyslogServer.Core
         public void Commit()
         {
             lock (this.sources)
-                Core.SafeCommit(Core.Settings.PathLogMetadata, (JsonObject)this.sources.Values.ToArray());
+                Core.SafeCommit(Core.Settings.PathLogMetadata, this.sources.Values.ToArray());
         }
 
         /// <summary>
@@ -203,11 +203,11 @@ namespace Ralroro.SyslogServer.Core
                 long averageDailyLogSize = logSizeByDate.Count > 0 ? totalLogSize / logSizeByDate.Count : 0;
                 long averageDailyArchiveSize = archiveSizeByDate.Count > 0 ? totalArchiveSize / archiveSizeByDate.Count : 0;
 
-                json.Append("sourceID", (JsonObject)this.SourceID);
-                json.Append("totalLogSize", (JsonObject)totalLogSize);
-                json.Append("averageDailyLogSize", (JsonObject)averageDailyLogSize);
-                json.Append("totalArchiveSize", (JsonObject)totalArchiveSize);
-                json.Append("averageDailyArchiveSize", (JsonObject)averageDailyArchiveSize);
+                json.Append("sourceID", this.SourceID);
+                json.Append("totalLogSize", totalLogSize);
+                json.Append("averageDailyLogSize", averageDailyLogSize);
+                json.Append("totalArchiveSize", totalArchiveSize);
+                json.Append("averageDailyArchiveSize", averageDailyArchiveSize);
 
                 json.Append("logs", JsonObject.NewArray());
                 foreach (string log in this.Logs.Keys)
@@ -220,14 +220,14 @@ namespace Ralroro.SyslogServer.Core
                 json.Append("dates", JsonObject.NewArray());
                 foreach (DateTime date in logSizeByDate.Keys)
                     json["dates"].Push(JsonObject.NewObject()
-                        .Append("date", (JsonObject)date)
-                        .Append("size", (JsonObject)logSizeByDate[date]));
+                        .Append("date", date)
+                        .Append("size", logSizeByDate[date]));
 
                 json.Append("archiveDates", JsonObject.NewArray());
                 foreach (DateTime date in archiveSizeByDate.Keys)
                     json["archiveDates"].Push(JsonObject.NewObject()
-                        .Append("date", (JsonObject)date)
-                        .Append("size", (JsonObject)archiveSizeByDate[date]));
+                        .Append("date", date)
+                        .Append("size", archiveSizeByDate[date]));
 
                 return json;
             }
@@ -271,7 +271,7 @@ namespace Ralroro.SyslogServer.Core
             this.Log = (string)json["log"];
             this.MessageCount = (long)json["messageCount"];
             this.Size = (long)json["size"];
-            this.ArchiveSize = (long)json.GetDefault("archiveSize", (JsonObject)0);
+            this.ArchiveSize = (long)json.GetDefault("archiveSize", 0);
             // An archive size equal to the live size is taken as stale and reset to 0, so
             // RestoreJson on the source measures it again from disk.
             if (this.ArchiveSize != 0 && this.ArchiveSize == this.Size)
@@ -289,11 +289,11 @@ namespace Ralroro.SyslogServer.Core
         public JsonObject ToJsonObject()
         {
             return JsonObject.NewObject()
-                .Append("log", (JsonObject)this.Log)
-                .Append("messageCount", (JsonObject)this.MessageCount)
-                .Append("size", (JsonObject)this.Size)
-                .AppendIf(this.ArchiveSize > 0, "archiveSize", (JsonObject)this.ArchiveSize)
-                .Append("dates", (JsonObject)this.Dates.Values.ToArray());
+                .Append("log", this.Log)
+                .Append("messageCount", this.MessageCount)
+                .Append("size", this.Size)
+                .AppendIf(this.ArchiveSize > 0, "archiveSize", this.ArchiveSize)
+                .Append("dates", this.Dates.Values.ToArray());
         }
 
         /// <summary>
@@ -350,10 +350,10 @@ namespace Ralroro.SyslogServer.Core
         public JsonObject ToJsonObject()
         {
             return JsonObject.NewObject()
-                .Append("date", (JsonObject)this.Date)
-                .Append("messages", (JsonObject)this.MessageCount)
-                .Append("size", (JsonObject)this.Size)
-                .Append("archiveSize", (JsonObject)this.ArchiveSize);
+                .Append("date", this.Date)
+                .Append("messages", this.MessageCount)
+                .Append("size", this.Size)
+                .Append("archiveSize", this.ArchiveSize);
         }
     }
 

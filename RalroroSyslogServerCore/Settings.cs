@@ -192,7 +192,7 @@ namespace Ralroro.SyslogServer.Core
 
             //Sources
             this.Sources.Clear();
-            foreach (JsonObject j in (JsonObject)json["Sources"])
+            foreach (JsonObject j in json["Sources"])
             {
                 this.Sources.Add(new SyslogSource(j));
             }
@@ -235,21 +235,21 @@ namespace Ralroro.SyslogServer.Core
                  
                 // Optional keys are left out when they hold their default, and RestoreJson then
                 // fills in that same default.
-                o.Append("LogPath", (JsonObject)this.PathLogs)
-                    .Append("ArchivePath", (JsonObject)this.PathArchives)
-                    .Append("Ports",(JsonObject)this.ListenPorts.ToArray())
-                    .Append("Sources",(JsonObject)this.Sources.Select(s => s.ToJsonObject()).ToArray())
-                    .AppendIf(this.ResourceOverride != null,"ResourceOverride",(JsonObject)this.ResourceOverride)
-                    .AppendIf(this.LogLevel != "Notice", "LogLevel",(JsonObject)this.LogLevel)
-                    .Append("InitConfigured", (JsonObject)this.InitConfigured)
-                    .Append("AutoDiscover", (JsonObject)this.AutoDiscover)
-                    .Append("AuthEnabled", (JsonObject)this.AuthEnabled)
-                    .Append("AuthUsername", (JsonObject)this.AuthUsername)
-                    .Append("AuthPassword", (JsonObject)this.AuthPassword)
-                    .AppendIf(this.CorsAllowOrigin != String.Empty, "CorsAllowOrigin", (JsonObject)this.CorsAllowOrigin)
-                    .AppendIf(this.CorsAllowHeaders != String.Empty, "CorsAllowHeaders", (JsonObject)this.CorsAllowHeaders)
-                    .AppendIf(this.CorsAllowMethods != String.Empty, "CorsAllowMethods", (JsonObject)this.CorsAllowMethods)
-                    .AppendIf(this.CorsAllowCredentials != String.Empty, "CorsAllowCredentials", (JsonObject)this.CorsAllowCredentials)
+                o.Append("LogPath", this.PathLogs)
+                    .Append("ArchivePath", this.PathArchives)
+                    .Append("Ports",this.ListenPorts.ToArray())
+                    .Append("Sources",this.Sources.Select(s => s.ToJsonObject()).ToArray())
+                    .AppendIf(this.ResourceOverride != null,"ResourceOverride",this.ResourceOverride)
+                    .AppendIf(this.LogLevel != "Notice", "LogLevel",this.LogLevel)
+                    .Append("InitConfigured", this.InitConfigured)
+                    .Append("AutoDiscover", this.AutoDiscover)
+                    .Append("AuthEnabled", this.AuthEnabled)
+                    .Append("AuthUsername", this.AuthUsername)
+                    .Append("AuthPassword", this.AuthPassword)
+                    .AppendIf(this.CorsAllowOrigin != String.Empty, "CorsAllowOrigin", this.CorsAllowOrigin)
+                    .AppendIf(this.CorsAllowHeaders != String.Empty, "CorsAllowHeaders", this.CorsAllowHeaders)
+                    .AppendIf(this.CorsAllowMethods != String.Empty, "CorsAllowMethods", this.CorsAllowMethods)
+                    .AppendIf(this.CorsAllowCredentials != String.Empty, "CorsAllowCredentials", this.CorsAllowCredentials)
                     ;
 
                 return o;

@@ -521,7 +521,7 @@ namespace Ralroro.SyslogServer.Core
                   .Append("log", path)
                   .Append("name", Path.GetFileName(log.Log))
                   .Append("modified", fi.LastWriteTime)
-                  .Append("sha", File.Exists(fiSha256) ? (JsonObject)Path.GetFileName(fiSha256) : JsonObject.Null)
+                  .Append("sha", File.Exists(fiSha256) ? Path.GetFileName(fiSha256) : JsonObject.Null)
                   .Append("size", archive ? log.ArchiveSize : log.Size)
                   .Append("messageCount", log.MessageCount)
                   .Append("dates", dates)

@@ -199,14 +199,14 @@ namespace Ralroro.SyslogServer.Core
             jsonItem["avgMessagesPerSecond"] = JsonObject.NewArray();
             foreach (KeyValuePair<DateTime, long> item in this.MessagesPerSecondBy15m)
                 jsonItem["avgMessagesPerSecond"].Push(JsonObject.NewObject()
-                    .Append("time",(JsonObject)item.Key)
-                    .Append("count",(JsonObject)item.Value));
+                    .Append("time",item.Key)
+                    .Append("count",item.Value));
         
             jsonItem["messagesByDate"] = JsonObject.NewArray();
             foreach (KeyValuePair<DateTime, long> item in this.MessagesByDate)
                 jsonItem["messagesByDate"].Push(JsonObject.NewObject()
-                    .Append("date",(JsonObject)item.Key)
-                    .Append("count",(JsonObject)item.Value));
+                    .Append("date",item.Key)
+                    .Append("count",item.Value));
 
             return jsonItem;
         }
