@@ -466,7 +466,6 @@ namespace Ralroro.SyslogServer.Core
                             if (buffer.IndexOf(" ") + 1 + messageLength > buffer.Length)
                                 break;
                             buffer = buffer.Substring(messageLength.ToString().Length).TrimStart();
-                            bytes = new byte[65536];
                             bytes = Encoding.ASCII.GetBytes(buffer);
 
                             if (messageLength > bytes.Length)
