@@ -10,7 +10,7 @@ using Xunit;
 namespace Ralroro.SyslogServer.Tests
 {
 	/// <summary>
-	/// The library's parts that no job of the service calls.
+	/// The library's parts that the service itself does not call.
 	/// </summary>
 	public class LibraryTests
 	{
