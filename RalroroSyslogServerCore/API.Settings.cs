@@ -29,8 +29,8 @@ namespace Ralroro.SyslogServer.Core
         if ((int)data["length"] > 0 && (int)data[0] != 0)
         {
           bool changed = true;
-          // changed stays true unless the counts match; with equal counts it ends true only when some
-          // sent port is missing from the current list, so an identical set is not saved.
+          // changed stays true unless the counts match; with equal counts it ends true only when
+          // some sent port is missing from the current list, so an identical set is not saved.
           if ((int)data["length"] == Core.Settings.ListenPorts.ToArray().Length)
           {
             int[] arr = Core.Settings.ListenPorts.ToArray();
